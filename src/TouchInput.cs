@@ -242,11 +242,13 @@ namespace PCPreview
         {
             if (touchEvent.Type == 101 || touchEvent.Type == 1 || touchEvent.Type == 4)
             {
-                // A press resets both move samples to the press point, so the first move's step is
-                // measured from the press.
+                // A press resets both move samples to the press point and time, so the first move's
+                // step is measured from the press.
                 Point pt = touchEvent.Location;
                 m_MovePoint2 = pt;
                 m_MovePoint1 = pt;
+                m_MoveTimestamp2 = touchEvent.Timestamp;
+                m_MoveTimestamp1 = touchEvent.Timestamp;
                 m_DownPoint = pt;
                 m_DownTimestamp = touchEvent.Timestamp;
             }
