@@ -167,10 +167,10 @@ namespace PCPreview
                 // SetGestureConfig is called only when User32 exports it, so a missing export
                 // skips gesture setup instead of failing the import.
                 IntPtr libUser32 = LoadLibraryA("User32.dll");
-                if (libUser32.ToInt32() != 0)
+                if (libUser32 != IntPtr.Zero)
                 {
                     IntPtr hSetGesture = GetProcAddress(libUser32, "SetGestureConfig");
-                    if (hSetGesture.ToInt32() != 0)
+                    if (hSetGesture != IntPtr.Zero)
                     {
                         GESTURECONFIG config;
                         // ID 0 with want 1 asks Windows for all gesture kinds on this window.
@@ -322,8 +322,8 @@ namespace PCPreview
             TouchEventArgs touchEvent = new TouchEventArgs(TouchEvent);
             // Cast to short so negative client coordinates keep their sign, which can happen while
             // the mouse is captured and the pointer is outside the window.
-            short loword = (short)(lParam.ToInt32() & 0xFFFF);
-            short hiword = (short)(lParam.ToInt32() >> 16);
+            short loword = (short)((int)lParam.ToInt64() & 0xFFFF);
+            short hiword = (short)((int)lParam.ToInt64() >> 16);
             Point location = new Point((double)loword, (double)hiword);
             // A left press within 8 units on each axis of the last press and under 200 timestamp
             // units after it becomes a double click. Type 7 is recorded as a move, so DownPoint
