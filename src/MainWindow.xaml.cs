@@ -65,7 +65,7 @@ namespace PCPreview
         {
             Matrix matrix = m_Transform.Matrix;
             Vector step = TouchInput.MovePoint2 - TouchInput.MovePoint1;
-            double time = (double)(TouchInput.MoveTimestamp2 - TouchInput.MoveTimestamp1);
+            double time = TouchInput.MoveTimestamp2 - TouchInput.MoveTimestamp1;
             Point pivot = new Point(matrix.OffsetX, matrix.OffsetY);
             // Degrees, positive clockwise on screen, as Matrix.Rotate takes them.
             double angle = Vector.AngleBetween(TouchInput.MovePoint1 - pivot, TouchInput.MovePoint2 - pivot);

@@ -282,8 +282,8 @@ namespace PCPreview
                 touchEvent.Type = TranslateGesture(gestureInfo.dwID);
                 // Gesture locations are screen coordinates, so they are mapped into the window
                 // before hit testing.
-                Point hwndPoint = new Point((double)gestureInfo.ptsLocation.x, (double)gestureInfo.ptsLocation.y);
-                touchEvent.Location = m_TouchWindow.PointFromScreen(hwndPoint);
+                Point screenPoint = new Point(gestureInfo.ptsLocation.x, gestureInfo.ptsLocation.y);
+                touchEvent.Location = m_TouchWindow.PointFromScreen(screenPoint);
                 touchEvent.Extra = gestureInfo.ullArguments;
                 // Only a gesture begin re-hit-tests. Later gestures in the sequence go to the same
                 // element even if the fingers leave it.
@@ -324,7 +324,7 @@ namespace PCPreview
             // the mouse is captured and the pointer is outside the window.
             short loword = (short)((int)lParam.ToInt64() & 0xFFFF);
             short hiword = (short)((int)lParam.ToInt64() >> 16);
-            Point location = new Point((double)loword, (double)hiword);
+            Point location = new Point(loword, hiword);
             // A left press within 8 units on each axis of the last press and under 200 timestamp
             // units after it becomes a double click. Type 7 is recorded as a move, so DownPoint
             // still holds the first press.
