@@ -9,7 +9,7 @@ using System.Windows.Media.Animation;
 namespace PCPreview
 {
     /// <summary>
-    /// Translation that starts at speed XV, XY and grows by acceleration XA, YA over Duration,
+    /// Translation that starts at speed XV, YV and grows by acceleration XA, YA over Duration,
     /// which is in the same time unit as the speeds.
     /// </summary>
     class TranslateMatrixKeyFrame : MatrixKeyFrame
